@@ -48,8 +48,9 @@ public sealed class BridgeLink : IDisposable
         this.core = core;
         driver = new IPEndPoint(IPAddress.Loopback, driverPort);
         socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        // The four zero bytes are the off value for that reporting.
-        socket.IOControl(SioUdpConnReset, new byte[4], null);
+        // The four zero bytes are the off value for that reporting. Other systems have no such
+        // reporting, and no such control code.
+        if (OperatingSystem.IsWindows()) socket.IOControl(SioUdpConnReset, new byte[4], null);
         // Binds an ephemeral loopback port so the DLL's replies return to this same socket.
         socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
         thread = new Thread(Loop) { IsBackground = true, Name = "BridgeLink" };

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text;
-using Unity.Profiling;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Valve.VR;

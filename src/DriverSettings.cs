@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 public static class DriverSettings
 {
     /// <summary>驱动文件夹里 driver.vrdrivermanifest 的 name。</summary>
-    public const string DriverName = "dollarsmocap";
+    public const string DriverName = "jaldanex";
 
     /// <summary>上一个开源版起的名字，改名前发过的包还是它。</summary>
     public const string OldDriverName = "dollars";
