@@ -2,7 +2,7 @@
 // the engine do in a Unity build: one GameObject with a UIDocument holding the project's layout and
 // the project's BridgeScreen, frames at 60 a second, and input; here the input is typed, one command
 // a line:
-//   click NAME                 pointer down, up and click at the element's centre
+//   click NAME                 pointer down, up and click at the element's centre (NAME/N: its N-th child)
 //   down|move|up NAME X Y      pointer events at a local point of the element
 //   wheel NAME DY              a wheel notch on the element
 //   key q|e|escape|f7          a key press
@@ -19,6 +19,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -109,9 +110,13 @@ public sealed class Player
         return text.ToString();
     }
 
+    /// <summary>An element by name, or NAME/N for the N-th child of one (the popup's items have no
+    /// names).</summary>
     VisualElement Find(string name)
     {
-        return Root.Q<VisualElement>(name) ?? throw new ArgumentException("no element named " + name);
+        var parts = name.Split('/');
+        var element = Root.Q<VisualElement>(parts[0]) ?? throw new ArgumentException("no element named " + parts[0]);
+        return parts.Length > 1 ? element.Children().ElementAt(int.Parse(parts[1], CultureInfo.InvariantCulture)) : element;
     }
 
     static float Number(string word) { return float.Parse(word, CultureInfo.InvariantCulture); }
