@@ -75,6 +75,23 @@ public class BridgeCoreTests
     }
 
     [Fact]
+    public void OneEuroFilter3SmoothsEachAxisAloneAtTheSetOrTimedRate()
+    {
+        var filter = new OneEuroFilter3(120f);
+        Assert.Equal(new Vector3(1f, 2f, 3f), filter.Filter(1f, 2f, 3f));
+        // At 120 Hz and a 1 Hz cutoff a step moves the output by alpha = 1 / (1 + 120 / 2π) ≈ 0.0498.
+        var v = filter.Filter(2f, 2f, 3f);
+        Assert.Equal(1.0498f, v.x, 3);
+        Assert.Equal(2f, v.y, 5);
+        Assert.Equal(3f, v.z, 5);
+
+        // Timestamps one second apart set the rate to 1 Hz: alpha = 1 / (1 + 1 / 2π) ≈ 0.863.
+        var timed = new OneEuroFilter3(120f);
+        timed.Filter(0f, 0f, 0f, 0f);
+        Assert.Equal(0.863f, timed.Filter(1f, 0f, 0f, 1f).x, 3);
+    }
+
+    [Fact]
     public void LockHoldsThePoseAfterTheCountdown()
     {
         var core = new BridgeCore();

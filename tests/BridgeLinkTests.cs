@@ -102,7 +102,10 @@ public class BridgeLinkTests
     public void JsonTreeKeepsLongsWholeAndRejectsATrailingComma()
     {
         var tree = (Dictionary<string, object>)JsonTree.Parse("{ \"id\": 1234567890123456789, \"f\": 1.5, \"list\": [true, null, \"a\\\"b\"] }");
-        var again = (Dictionary<string, object>)JsonTree.Parse(JsonTree.ToText(tree));
+        var file = Path.GetTempFileName();
+        JsonTree.WriteFile(file, tree);
+        var again = JsonTree.ReadFile(file);
+        File.Delete(file);
         Assert.Equal(1234567890123456789L, again["id"]);
         Assert.Equal(1.5, again["f"]);
         Assert.Equal(new List<object> { true, null, "a\"b" }, again["list"]);

@@ -11,23 +11,11 @@ public sealed class DriverInstallerTests : IDisposable
     private const DriverInstaller.DriverMode Virtual = DriverInstaller.DriverMode.Virtual;
     private static readonly bool[] HipAndFeet = { true, true, false, false, false };
 
-    private readonly string savedHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly string home = Path.Combine(Path.GetTempPath(), "DriverInstallerTests-" + Guid.NewGuid().ToString("N"));
-    private string Config => Path.Combine(home, "steamvr-config");
-    private string Driver => Path.Combine(home, "jaldanex");
-    private string PathsFile => Path.Combine(home, "openvr", "openvrpaths.vrpath");
+    private readonly TempSteamVR home = new TempSteamVR();
+    private string Driver => Path.Combine(home.Home, "jaldanex");
+    private string PathsFile => Path.Combine(home.Home, "openvr", "openvrpaths.vrpath");
 
-    public DriverInstallerTests()
-    {
-        Directory.CreateDirectory(home);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
-    }
-
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", savedHome);
-        Directory.Delete(home, true);
-    }
+    public void Dispose() => home.Dispose();
 
     [Fact]
     public void DriverPageInstallsInHybridOnThePortSetAndUninstalls()
@@ -75,7 +63,7 @@ public sealed class DriverInstallerTests : IDisposable
     [Fact]
     public void AnOlderCopyRegisteredIsOtherAndNeedsAnUpdate()
     {
-        string old = Path.Combine(home, "dollars");
+        string old = Path.Combine(home.Home, "dollars");
         Manifest(old, DriverSettings.OldDriverName);
         SteamVR(old);
         FinishedDriver();
@@ -89,7 +77,7 @@ public sealed class DriverInstallerTests : IDisposable
     [Fact]
     public void InstallWithoutSteamVRReportsNotFoundAndTouchesNothing()
     {
-        string build = Path.Combine(home, "build");
+        string build = Path.Combine(home.Home, "build");
         Manifest(build, DriverSettings.DriverName);
         var installer = new DriverInstaller(Driver, build);
 
@@ -97,14 +85,14 @@ public sealed class DriverInstallerTests : IDisposable
 
         Assert.Equal(Strings.Get("Bridge.Driver.Log.NotFound"), installer.LastError);
         Assert.False(Directory.Exists(Driver));
-        Assert.False(Directory.Exists(Path.Combine(home, "openvr")));
+        Assert.False(File.Exists(PathsFile));
     }
 
     [Fact]
     public void ABuildChangedAfterInstallNeedsAnUpdate()
     {
         SteamVR();
-        string build = Path.Combine(home, "build");
+        string build = Path.Combine(home.Home, "build");
         Manifest(build, DriverSettings.DriverName);
         var installer = new DriverInstaller(Driver, build);
         installer.Register(Virtual, false, 90, HipAndFeet, DriverSettings.DefaultPort);
@@ -146,34 +134,9 @@ public sealed class DriverInstallerTests : IDisposable
         return document.rootVisualElement.Q<VisualElement>("root");
     }
 
-    private void SteamVR(params string[] drivers)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(PathsFile));
-        Directory.CreateDirectory(Config);
-        JsonTree.WriteFile(PathsFile, new Dictionary<string, object>
-        {
-            { "config", new List<object> { Config } },
-            { "external_drivers", new List<object>(drivers) },
-        });
-    }
+    private void SteamVR(params string[] drivers) => home.Paths(null, drivers);
 
-    // The driver's install stand-in when the repo has one, else a bare manifest.
-    private void FinishedDriver()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
-        {
-            string stub = Path.Combine(dir.FullName, "stubs", "driver", "jaldanex");
-            if (!Directory.Exists(stub)) continue;
-            foreach (string file in Directory.EnumerateFiles(stub, "*", SearchOption.AllDirectories))
-            {
-                string target = Path.Combine(Driver, Path.GetRelativePath(stub, file));
-                Directory.CreateDirectory(Path.GetDirectoryName(target));
-                File.Copy(file, target);
-            }
-            return;
-        }
-        Manifest(Driver, DriverSettings.DriverName);
-    }
+    private void FinishedDriver() => Manifest(Driver, DriverSettings.DriverName);
 
     private static void Manifest(string dir, string name)
     {
@@ -184,5 +147,5 @@ public sealed class DriverInstallerTests : IDisposable
     private List<object> ExternalDrivers() => (List<object>)JsonTree.ReadFile(PathsFile)["external_drivers"];
 
     private Dictionary<string, object> Section() =>
-        (Dictionary<string, object>)JsonTree.ReadFile(Path.Combine(Config, "steamvr.vrsettings"))["driver_jaldanex"];
+        (Dictionary<string, object>)JsonTree.ReadFile(Path.Combine(home.Config, "steamvr.vrsettings"))["driver_jaldanex"];
 }
