@@ -54,7 +54,7 @@ public static class DriverSettings
         return port;
     }
 
-    private static string VrPathFile
+    internal static string VrPathFile
     {
         get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "openvr", "openvrpaths.vrpath"); }
     }
