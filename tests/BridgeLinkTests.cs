@@ -17,7 +17,7 @@ public class BridgeLinkTests
         return socket;
     }
 
-    static byte[] TrackerPacket(uint version, Vector3 head)
+    internal static byte[] TrackerPacket(uint version, Vector3 head)
     {
         var packet = new byte[DriverProtocol.TrackerPacketSize];
         "DMVR"u8.CopyTo(packet);

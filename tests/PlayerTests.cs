@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Linq;
 using System.Net.Sockets;
 using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 public class PlayerTests
@@ -16,6 +18,7 @@ public class PlayerTests
         home.Paths(null);
         home.Write("config/steamvr.vrsettings", "{ \"driver_jaldanex\": { \"port\": " + ((IPEndPoint)driver.LocalEndPoint).Port + " } }");
         var player = new Player(TextWriter.Null);
+        var fill = player.Root.Q<VisualElement>("steamvrConfirmBtn").Q<VisualElement>(null, "steamvr-lock-fill");
         try
         {
             player.Execute("click steamvrConfirmBtn");
@@ -33,13 +36,51 @@ public class PlayerTests
             player.Frame();
             Assert.Equal(CursorLockMode.None, Cursor.lockState);
             Assert.True(Cursor.visible);
+            Assert.Equal(DisplayStyle.Flex, fill.resolvedStyle.display);
 
             Assert.True(Until(player, driver, confirmed + 11 - BridgeClock.Now, packet =>
                 (Flags(packet, 1) & BridgeCore.ButtonTrigger) != 0 && (Flags(packet, 2) & BridgeCore.ButtonTrigger) != 0));
+            // The style sheet hides the fill of a button that is not counting.
+            player.Frame();
+            Assert.Equal(DisplayStyle.None, fill.resolvedStyle.display);
         }
         finally
         {
             PlayerLoop.Quit();
+        }
+    }
+
+    [Fact]
+    public void F7RecordsTheReceivedTrackerPacketsInACsv()
+    {
+        using var home = new TempSteamVR();
+        string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home.Home);
+        using var driver = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        driver.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        driver.ReceiveTimeout = 2000;
+        home.Paths(null);
+        home.Write("config/steamvr.vrsettings", "{ \"driver_jaldanex\": { \"port\": " + ((IPEndPoint)driver.LocalEndPoint).Port + " } }");
+        var player = new Player(TextWriter.Null);
+        try
+        {
+            player.Execute("key f7");
+            player.Frame();
+            EndPoint bridge = new IPEndPoint(IPAddress.Any, 0);
+            driver.ReceiveFrom(new byte[1024], ref bridge);
+            driver.SendTo(BridgeLinkTests.TrackerPacket(DriverProtocol.Version, new Vector3(0f, 1.7f, 0f)), bridge);
+            Until(player, driver, 0.3, packet => false);
+            player.Execute("key f7");
+            player.Frame();
+
+            var rows = File.ReadAllLines(Directory.GetFiles(Path.Combine(home.Home, "unity3d", "Bridge"), "*.csv").Single());
+            Assert.StartsWith("type,time,qpc,seq,flags,", rows[0]);
+            Assert.Contains(rows, row => row.Split(',')[0] == "recv" && row.Split(',')[3] == "1");
+        }
+        finally
+        {
+            PlayerLoop.Quit();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
         }
     }
 

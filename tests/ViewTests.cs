@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using UnityEngine;
 using UnityEngine.Localization.Settings;
@@ -67,6 +68,35 @@ public class ViewTests
             Assert.True(root.ClassListContains("lang-ja"));
             foreach (var pair in ja) Assert.NotEqual(en[pair.Key], pair.Value);
             Assert.Contains("10", ja["bridgeAlignBtn"]);
+        }
+        finally
+        {
+            Select("en");
+        }
+    }
+
+    [Fact]
+    public void ThePlayerTakesTheLastRecognisedLanguageArgument()
+    {
+        using var home = new TempSteamVR();
+        home.Paths(null);
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+        start.ArgumentList.Add("-language=zh-CN");
+        start.ArgumentList.Add("-language=ja");
+        using var player = Process.Start(start);
+        player.StandardInput.Write("dump\nquit\n");
+        player.StandardInput.Close();
+        string dump = player.StandardOutput.ReadToEnd();
+        player.WaitForExit();
+
+        var root = LoadRoot();
+        try
+        {
+            Select("ja");
+            BridgeScreen.ApplyTexts(root);
+            Assert.Contains("#root .root .lang-ja\n", dump);
+            foreach (var text in Texts(root).Values) Assert.Contains("\"" + text + "\"", dump);
         }
         finally
         {

@@ -1,4 +1,5 @@
 // Stands in for the Unity player's side of UI Toolkit: feeding pointer input to panels and their per-frame layout/repaint (host API).
+using System.Globalization;
 using System.Linq;
 using System.Text;
 
@@ -91,6 +92,9 @@ namespace UnityEngine.UIElements
             foreach (var c in e.GetClasses()) sb.Append(" .").Append(c);
             if (!e.enabledSelf) sb.Append(" disabled");
             if (e.resolvedStyle.display == DisplayStyle.None) sb.Append(" display:none");
+            var width = e.style.width;
+            if (width.set) sb.Append(" width:").Append(width.value.value.ToString("0.#", CultureInfo.InvariantCulture))
+                .Append(width.value.unit == LengthUnit.Percent ? "%" : "px");
             sb.Append('\n');
             foreach (var c in e.Children()) Dump(c, depth + 1, sb);
         }
