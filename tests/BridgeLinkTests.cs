@@ -9,7 +9,7 @@ using Xunit;
 public class BridgeLinkTests
 {
     /// <summary>A UDP socket on loopback playing the driver.</summary>
-    static Socket Driver()
+    internal static Socket Driver()
     {
         var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));

@@ -13,8 +13,7 @@ public class PlayerTests
     public void MouseModeAndConfirmCalibrationThroughTheFrameLoop()
     {
         using var home = new TempSteamVR();
-        using var driver = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        driver.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        using var driver = BridgeLinkTests.Driver();
         home.Paths(null);
         home.Write("config/steamvr.vrsettings", "{ \"driver_jaldanex\": { \"port\": " + ((IPEndPoint)driver.LocalEndPoint).Port + " } }");
         var player = new Player(TextWriter.Null);
@@ -56,9 +55,7 @@ public class PlayerTests
         using var home = new TempSteamVR();
         string config = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home.Home);
-        using var driver = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-        driver.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        driver.ReceiveTimeout = 2000;
+        using var driver = BridgeLinkTests.Driver();
         home.Paths(null);
         home.Write("config/steamvr.vrsettings", "{ \"driver_jaldanex\": { \"port\": " + ((IPEndPoint)driver.LocalEndPoint).Port + " } }");
         var player = new Player(TextWriter.Null);
