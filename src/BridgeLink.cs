@@ -112,7 +112,8 @@ public sealed class BridgeLink : IDisposable
                     } while (socket.Available > 0);
                 }
             }
-            catch (SocketException) { trackerFresh = false; }
+            // A tracker packet read before the error is still whole, so it goes on to the core.
+            catch (SocketException) { }
 
             var now = BridgeClock.Now;
             var changed = core.Step(now, trackerFresh ? tracker : null, output);

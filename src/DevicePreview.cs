@@ -525,8 +525,10 @@ public sealed class DevicePreview : MonoBehaviour
         }
         if (texture != null)
         {
-            // The old texture is released before it is replaced.
+            // The old texture is released and destroyed before it is replaced; a release alone
+            // leaves the texture object behind.
             texture.Release();
+            Object.Destroy(texture);
         }
         // 4 倍多采样
         texture = new RenderTexture(width, height, 24) { antiAliasing = 4 };

@@ -43,6 +43,12 @@ public static class JsonTree
     private static void SkipSpace(string s, ref int i)
     {
         while (i < s.Length && (s[i] == ' ' || s[i] == '\t' || s[i] == '\r' || s[i] == '\n' || s[i] == '\uFEFF')) i++;
+        // A // comment runs to the end of its line and counts as whitespace, like the space after it.
+        if (i + 1 < s.Length && s[i] == '/' && s[i + 1] == '/')
+        {
+            while (i < s.Length && s[i] != '\n') i++;
+            SkipSpace(s, ref i);
+        }
     }
 
     private static object ParseValue(string s, ref int i)

@@ -76,7 +76,7 @@ public static class LatencyTrace
             line.Append(",,");                      // seq,flags 空
             Vec(p); Num(q.x); Num(q.y); Num(q.z); Num(q.w);
             line.Append(",,,,,");                   // hipsFlags,hips,serial 空
-            line.Append(',', 16);                   // 之后的列空
+            line.Append(',', 22);                   // 之后的列空
             End();
         }
     }
@@ -90,7 +90,7 @@ public static class LatencyTrace
             line.Append(",,");
             Vec(p); Num(q.x); Num(q.y); Num(q.z); Num(q.w);
             line.Append(",,,,,").Append(serial).Append(',').Append(ours ? 1 : 0);
-            line.Append(',', 15);
+            line.Append(',', 21);
             End();
         }
     }
@@ -104,7 +104,7 @@ public static class LatencyTrace
             line.Append(",,");
             Vec(p); Num(q.x); Num(q.y); Num(q.z); Num(q.w);
             line.Append(",,,,,").Append(serial).Append(',').Append(ours ? 1 : 0).Append(',').Append(role);
-            line.Append(',', 14);
+            line.Append(',', 20);
             End();
         }
     }

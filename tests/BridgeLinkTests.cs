@@ -99,7 +99,7 @@ public class BridgeLinkTests
     }
 
     [Fact]
-    public void JsonTreeKeepsLongsWholeAndRejectsATrailingComma()
+    public void JsonTreeKeepsLongsWholeSkipsCommentsAndRejectsATrailingComma()
     {
         var tree = (Dictionary<string, object>)JsonTree.Parse("{ \"id\": 1234567890123456789, \"f\": 1.5, \"list\": [true, null, \"a\\\"b\"] }");
         var file = Path.GetTempFileName();
@@ -109,6 +109,10 @@ public class BridgeLinkTests
         Assert.Equal(1234567890123456789L, again["id"]);
         Assert.Equal(1.5, again["f"]);
         Assert.Equal(new List<object> { true, null, "a\"b" }, again["list"]);
+        // SteamVR's settings files carry // comments, on a line of their own or after a value.
+        var commented = (Dictionary<string, object>)JsonTree.Parse("// settings\n{ \"a\": \"http://x\", // first\n \"b\": [2 // two\n] }");
+        Assert.Equal("http://x", commented["a"]);
+        Assert.Equal(new List<object> { 2L }, commented["b"]);
         Assert.Throws<FormatException>(() => JsonTree.Parse("{ \"a\": 1, }"));
     }
 }
