@@ -460,16 +460,16 @@ public sealed class BridgeCore
             var changed = false;
             for (var device = 0; device < DriverProtocol.TrackerCount; device++)
             {
-                var now2 = output[device];
+                var current = output[device];
                 var before = lastOutput[device];
                 // Compares exactly, field by field. lastOutput starts with an all-zero rotation
                 // while frames carry identity, so the first Step always reports a change.
-                if (now2.flags != before.flags || now2.trigger != before.trigger ||
-                    now2.trackpad.x != before.trackpad.x || now2.trackpad.y != before.trackpad.y ||
-                    now2.position.x != before.position.x || now2.position.y != before.position.y || now2.position.z != before.position.z ||
-                    now2.rotation.x != before.rotation.x || now2.rotation.y != before.rotation.y || now2.rotation.z != before.rotation.z || now2.rotation.w != before.rotation.w)
+                if (current.flags != before.flags || current.trigger != before.trigger ||
+                    current.trackpad.x != before.trackpad.x || current.trackpad.y != before.trackpad.y ||
+                    current.position.x != before.position.x || current.position.y != before.position.y || current.position.z != before.position.z ||
+                    current.rotation.x != before.rotation.x || current.rotation.y != before.rotation.y || current.rotation.z != before.rotation.z || current.rotation.w != before.rotation.w)
                     changed = true;
-                lastOutput[device] = now2;
+                lastOutput[device] = current;
             }
             return changed;
         }

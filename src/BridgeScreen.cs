@@ -221,7 +221,7 @@ public sealed class BridgeScreen : MonoBehaviour
         link.SetFloor(hasFloor, floorRawY);
         // Runs at most once per successful init. Later frames skip the query.
         if (hasFloor && !floorChecked
-            && steamvr.TryGetHmdRawMinusStanding(out float endOffset))
+            && steamvr.TryGetHmdRawMinusStanding(out _))
         {
             floorChecked = true;
         }
@@ -395,14 +395,14 @@ public sealed class BridgeScreen : MonoBehaviour
         SetText(mouseText, Strings.Get(inMenu ? "Bridge.Mouse.Resume"
                                               : "Main.SteamVR.Mouse.Enter"));
 
-        link.LastMono(out uint mode, out double monoTime);
+        link.LastMono(out uint version, out double monoTime);
         bool monoAlive = BridgeClock.Now - monoTime < TrackerFreshSeconds;
         statusDot.EnableInClassList("is-connected", bridgeOk);
         var installed = driverPage.Status;
         // Priority order: mono update, then driver update, then receiving, then not installed,
         // otherwise waiting.
         SetText(status,
-            monoAlive && mode != 7u ? Strings.Get("Bridge.Status.UpdateMono")
+            monoAlive && version != DriverProtocol.Version ? Strings.Get("Bridge.Status.UpdateMono")
             : installed.NeedsUpdate ? Strings.Get("Bridge.Status.UpdateDriver")
             : bridgeOk ? Strings.Get("Bridge.Status.Receiving")
             : installed.registration == DriverInstaller.Registration.No ? Strings.Get("Bridge.Status.NotInstalled")

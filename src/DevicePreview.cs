@@ -355,9 +355,9 @@ public sealed class DevicePreview : MonoBehaviour
             var active = has && show && included[i];
             if (active)
             {
-                OpenVRDeviceSource.ToUnity(ToMatrix(p, q), out var up, out var uq);
-                ghosts[i].localPosition = up;
-                ghosts[i].localRotation = uq;
+                OpenVRDeviceSource.ToUnity(ToMatrix(p, q), out var unityPosition, out var unityRotation);
+                ghosts[i].localPosition = unityPosition;
+                ghosts[i].localRotation = unityRotation;
             }
             // SetActive is called only when the state actually changes.
             if (ghosts[i].gameObject.activeSelf != active)
@@ -514,9 +514,9 @@ public sealed class DevicePreview : MonoBehaviour
         // Converts panel units to screen pixels, on the assumption that the panel root spans the
         // screen height. For example, a 2160 px screen and a 1080-unit panel give 2, so a 400x300
         // view gets an 800x600 texture.
-        var dpi = Screen.height / view.panel.visualTree.layout.height;
-        var width = Mathf.Max(1, Mathf.RoundToInt(view.layout.width * dpi));
-        var height = Mathf.Max(1, Mathf.RoundToInt(view.layout.height * dpi));
+        var pixelsPerUnit = Screen.height / view.panel.visualTree.layout.height;
+        var width = Mathf.Max(1, Mathf.RoundToInt(view.layout.width * pixelsPerUnit));
+        var height = Mathf.Max(1, Mathf.RoundToInt(view.layout.height * pixelsPerUnit));
         // Width is NaN before the first layout pass. An unchanged size keeps the current texture
         // instead of creating a new one.
         if (float.IsNaN(view.layout.width) || (texture != null && texture.width == width && texture.height == height))

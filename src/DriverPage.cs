@@ -167,14 +167,14 @@ public sealed class DriverPage
         if (!visible) return;
         // Loading goes into a scratch array so that a failed load leaves the current parts as they
         // were.
-        var parts2 = new bool[parts.Length];
-        if (installer.LoadSettings(out var loadedMode, out bool _, out int f, parts2, out int p))
+        var loadedParts = new bool[parts.Length];
+        if (installer.LoadSettings(out var loadedMode, out bool _, out int f, loadedParts, out int p))
         {
             mode = loadedMode;
             fov = f;
             // A saved Hybrid mode leaves the user's own parts untouched, so switching back to
             // Virtual shows the set chosen before.
-            if (loadedMode != DriverInstaller.DriverMode.Hybrid) Array.Copy(parts2, parts, parts.Length);
+            if (loadedMode != DriverInstaller.DriverMode.Hybrid) Array.Copy(loadedParts, parts, parts.Length);
             port.SetValueWithoutNotify(p.ToString());
         }
         ShowSettings();
@@ -356,19 +356,19 @@ public sealed class DriverPage
     private void ShowStatus()
     {
         var s = Status;
-        bool landedWholly = s.registration == DriverInstaller.Registration.Yes && s.upToDate
+        bool installedFully = s.registration == DriverInstaller.Registration.Yes && s.upToDate
             && s.roomWritten && s.rolesWritten;
         // The checks run in order: a missing driver outranks a missing SteamVR, and both outrank
         // every installation state.
         state.text = Strings.Get(
             !s.driverPresent ? "Bridge.Driver.State.NoDriver"
           : !s.steamvrFound ? "Bridge.Driver.Log.NotFound"
-          : landedWholly ? "Bridge.Driver.State.Installed"
+          : installedFully ? "Bridge.Driver.State.Installed"
           : s.NeedsUpdate ? "Bridge.Driver.State.Update"
           : s.registration == DriverInstaller.Registration.Yes ? "Bridge.Driver.State.Reinstall"
           : "Bridge.Driver.State.NotInstalled");
         // The dot is lit only when everything is in place and the last action succeeded.
-        stateDot.EnableInClassList("is-ok", s.driverPresent && s.steamvrFound && landedWholly && actionError == null);
+        stateDot.EnableInClassList("is-ok", s.driverPresent && s.steamvrFound && installedFully && actionError == null);
         // The error replaces the state text, but the dot has already been turned off above.
         if (actionError != null) state.text = actionError;
         register.SetEnabled(s.CanAct);

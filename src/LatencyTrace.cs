@@ -130,8 +130,8 @@ public static class LatencyTrace
             // Hands 1 and 2 get position and rotation; the feet get position only.
             for (int i = 1; i <= 2; i++)
             {
-                var z = devices[i];
-                Vec(z.position); Num(z.rotation.x); Num(z.rotation.y); Num(z.rotation.z); Num(z.rotation.w);
+                var hand = devices[i];
+                Vec(hand.position); Num(hand.rotation.x); Num(hand.rotation.y); Num(hand.rotation.z); Num(hand.rotation.w);
             }
             Vec(devices[3].position);
             Vec(devices[4].position);

@@ -98,10 +98,10 @@ public sealed class OpenVRDeviceSource {
     public bool TryGetFloorRawY(out float y) {
         y = 0f;
         if (System == null) return false;
-        var studioToStanding = System.GetRawZeroPoseToStandingAbsoluteTrackingPose();
+        var rawToStanding = System.GetRawZeroPoseToStandingAbsoluteTrackingPose();
         // m7 is the Y translation of the raw-to-standing transform; its negation is reported as
         // the floor height in raw space.
-        y = -studioToStanding.m7;
+        y = -rawToStanding.m7;
         return true;
     }
 
