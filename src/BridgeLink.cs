@@ -70,7 +70,7 @@ public sealed class BridgeLink : IDisposable
     void Loop()
     {
         var receive = new byte[4096];
-        var send = new byte[508];
+        var send = new byte[DriverProtocol.BridgePacketSize];
         var tracker = new BridgeDevice[DriverProtocol.TrackerCount];
         var output = new BridgeDevice[DriverProtocol.TrackerCount];
         uint sequence = 0;

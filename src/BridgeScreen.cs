@@ -301,16 +301,15 @@ public sealed class BridgeScreen : MonoBehaviour
     }
 
     /// <summary>
-    /// Both buttons show a 10 s countdown length. The progress fill and beep total in RefreshPanel
-    /// also assume 10 and must change with it.
+    /// Both buttons show their countdown length in seconds.
     /// </summary>
     static string ConfirmButtonText =>
         string.Format(Strings.Get("Bridge.VRChat.Confirm.Button"),
-                      Mathf.RoundToInt(10f));
+                      Mathf.RoundToInt(BridgeCore.ConfirmCalibrationSeconds));
 
     static string AlignButtonText =>
         string.Format(Strings.Get("Bridge.Hybrid.Align.Button"),
-                      Mathf.RoundToInt(10f));
+                      Mathf.RoundToInt(BridgeCore.AlignSeconds));
 
     /// <summary>在 <paramref name="root"/> 下把所有静态界面文字按当前语言填一遍。</summary>
     public static void ApplyTexts(VisualElement root)
@@ -354,7 +353,7 @@ public sealed class BridgeScreen : MonoBehaviour
             // The fill grows as time runs out. With 10 s left it is 0%, and with 2.5 s left it is
             // 75%.
             confirmFill.style.width = new StyleLength(
-                new Length(100f * (1f - left / 10f), LengthUnit.Percent));
+                new Length(100f * (1f - left / BridgeCore.ConfirmCalibrationSeconds), LengthUnit.Percent));
         }
         else
         {
@@ -363,7 +362,7 @@ public sealed class BridgeScreen : MonoBehaviour
         // Ticked even when not counting, so a change of the done counter still plays the finish
         // tone.
         confirmBeep.Tick(confirmCounting, core.ConfirmCalibrationSecondsLeft,
-                         10f, core.ConfirmCalibrationDone);
+                         BridgeCore.ConfirmCalibrationSeconds, core.ConfirmCalibrationDone);
 
         bool alignCounting = core.IsAlignCounting;
         alignButton.EnableInClassList("is-counting", alignCounting);
@@ -373,14 +372,14 @@ public sealed class BridgeScreen : MonoBehaviour
             SetText(alignText, string.Format(
                 Strings.Get("Main.SteamVR.Lock.Counting"), Mathf.CeilToInt(left)));
             alignFill.style.width = new StyleLength(
-                new Length(100f * (1f - left / 10f), LengthUnit.Percent));
+                new Length(100f * (1f - left / BridgeCore.AlignSeconds), LengthUnit.Percent));
         }
         else
         {
             SetText(alignText, AlignButtonText);
         }
         alignBeep.Tick(alignCounting, core.AlignSecondsLeft,
-                       10f, core.AlignRequest);
+                       BridgeCore.AlignSeconds, core.AlignRequest);
 
         bool? flying = vrchatCamera.Flying;
         // A null flying state shows the neutral label with no lock style.
@@ -462,9 +461,9 @@ public sealed class BridgeScreen : MonoBehaviour
         root.RemoveFromClassList("mouse-mode");
 
         // 松开面板上的扳机与按键，关掉还开着的菜单。
-        core.SetPanelButton(false, 2u, false);
-        core.SetPanelButton(true, 2u, false);
-        core.SetPanelButton(true, 96u, false);
+        core.SetPanelButton(false, BridgeCore.ButtonTrigger, false);
+        core.SetPanelButton(true, BridgeCore.ButtonTrigger, false);
+        core.SetPanelButton(true, BridgeCore.ButtonTrackpadClick | BridgeCore.ButtonTrackpadTouch, false);
         // CloseActionMenu schedules a menu press that TickMouse still carries out after mouse mode
         // ends.
         if (actionMenu) CloseActionMenu();
@@ -491,7 +490,7 @@ public sealed class BridgeScreen : MonoBehaviour
 
     void PressMenu(double seconds)
     {
-        core.PressFor(true, 8u, seconds);
+        core.PressFor(true, BridgeCore.ButtonMenu, seconds);
         // Lets TickMouse spot the release edge of this press.
         menuWasPressing = true;
     }
@@ -501,7 +500,7 @@ public sealed class BridgeScreen : MonoBehaviour
         actionMenu = false;
         pad = Vector2.zero;
         core.SetPanelTrackpad(true, pad);
-        core.SetPanelButton(true, 72u, false);
+        core.SetPanelButton(true, BridgeCore.ButtonMenu | BridgeCore.ButtonTrackpadTouch, false);
         // After 0.2 s, TickMouse follows up with a 1 s menu press, once no menu press is still
         // running.
         actionCloseAt = BridgeClock.Now + MenuTapSeconds;
@@ -509,7 +508,7 @@ public sealed class BridgeScreen : MonoBehaviour
 
     void TickMouse()
     {
-        bool pressing = core.IsPressing(true, 8u);
+        bool pressing = core.IsPressing(true, BridgeCore.ButtonMenu);
         // Runs before the mouse-mode check, so a close started by ReleaseMouse still completes. 0
         // means nothing is pending.
         if (actionCloseAt > 0 && BridgeClock.Now >= actionCloseAt && !pressing)
@@ -570,9 +569,10 @@ public sealed class BridgeScreen : MonoBehaviour
         float scroll = mouse.scroll.ReadValue().y;
         if (scroll != 0 && core.MouseMenuPose && !actionMenu)
         {
-            // Each scroll step points the pad fully up or down and holds bit 64 for 0.2 s.
+            // Each scroll step points the pad fully up or down and holds the trackpad touch for
+            // 0.2 s.
             core.SetPanelTrackpad(true, new Vector2(0f, Mathf.Sign(scroll)));
-            core.PressFor(true, 64u, MenuTapSeconds);
+            core.PressFor(true, BridgeCore.ButtonTrackpadTouch, MenuTapSeconds);
         }
 
         if (mouse.leftButton.wasPressedThisFrame)
@@ -580,11 +580,11 @@ public sealed class BridgeScreen : MonoBehaviour
             // Remembers which hand got the trigger, so the release goes to the same hand even if
             // the action menu opens or closes meanwhile.
             triggerRight = actionMenu;
-            core.SetPanelButton(triggerRight, 2u, true);
+            core.SetPanelButton(triggerRight, BridgeCore.ButtonTrigger, true);
         }
         if (mouse.leftButton.wasReleasedThisFrame)
         {
-            core.SetPanelButton(triggerRight, 2u, false);
+            core.SetPanelButton(triggerRight, BridgeCore.ButtonTrigger, false);
         }
 
         bool qPressed = keyboard != null && keyboard.qKey.wasPressedThisFrame;
@@ -627,7 +627,7 @@ public sealed class BridgeScreen : MonoBehaviour
                 actionMenu = true;
                 pad = Vector2.zero;
                 core.SetPanelTrackpad(true, pad);
-                core.SetPanelButton(true, 72u, true);
+                core.SetPanelButton(true, BridgeCore.ButtonMenu | BridgeCore.ButtonTrackpadTouch, true);
             }
         }
     }

@@ -42,11 +42,11 @@ public sealed class DevicePreview : MonoBehaviour
     private readonly Dictionary<string, Transform> devices = new Dictionary<string, Transform>();
     private readonly HashSet<string> seen = new HashSet<string>();
     // 重影列表和全部设备的编号对齐，只为参与者显示
-    private readonly Transform[] ghosts = new Transform[11];
+    private readonly Transform[] ghosts = new Transform[DriverProtocol.TrackerCount];
     /// <summary>
     /// Indexed like ghosts. Slot 0 is the HMD and is always included once settings are read.
     /// </summary>
-    private readonly bool[] included = new bool[11];
+    private readonly bool[] included = new bool[DriverProtocol.TrackerCount];
     private string ghostState = "";
 
     private OpenVRDeviceSource source;
@@ -589,7 +589,7 @@ public sealed class DevicePreview : MonoBehaviour
     private void ResetView()
     {
         yaw = StartYaw;
-        pitch = 0f;
+        pitch = StartPitch;
         distance = StartDistance;
         UpdateCamera();
     }

@@ -222,7 +222,7 @@ public sealed class DriverPage
     {
         // Empty or overflowing text falls back to 40439; anything else is clamped, e.g. "80"
         // becomes 1024 and "70000" becomes 65535. The clamped value is written back to the field.
-        int p = int.TryParse(port.value, out var v) ? v : 40439;
+        int p = int.TryParse(port.value, out var v) ? v : DriverSettings.DefaultPort;
         p = Mathf.Clamp(p, 1024, 65535);
         port.SetValueWithoutNotify(p.ToString());
         return p;

@@ -106,7 +106,7 @@ public sealed partial class IndexControllerView : VisualElement
         var down = localDown | sent;
         // A stick position echoed without bit 64 is treated as centered, so the drawn cap rests at
         // zero unless the host reports the stick as touched.
-        var shown = (sent & 64u) != 0 ? stick : Vector2.zero;
+        var shown = (sent & BridgeCore.ButtonTrackpadTouch) != 0 ? stick : Vector2.zero;
         if (down != shownDown || shown != sentStick)
         {
             shownDown = down;
@@ -120,7 +120,11 @@ public sealed partial class IndexControllerView : VisualElement
     {
         // This list must hold every non-zero bit from BitOf; a new part whose bit is missing here
         // would stay held after ReleaseAll.
-        foreach (uint b in new uint[] { 8u, 128u, 4u, 2u, 16u, 64u, 256u })
+        foreach (uint b in new uint[]
+        {
+            BridgeCore.ButtonMenu, BridgeCore.ButtonA, BridgeCore.ButtonSystem, BridgeCore.ButtonTrigger,
+            BridgeCore.ButtonGrip, BridgeCore.ButtonTrackpadTouch, BridgeCore.ButtonPadTouch,
+        })
         {
             SetDown(b, false);
         }
@@ -218,13 +222,13 @@ public sealed partial class IndexControllerView : VisualElement
 
     private static uint BitOf(Part part) => part switch
     {
-        Part.Stick => 64u,
-        Part.ButtonA => 128u,
-        Part.ButtonB => 8u,
-        Part.Pad => 256u,
-        Part.System => 4u,
-        Part.Trigger => 2u,
-        Part.Grip => 16u,
+        Part.Stick => BridgeCore.ButtonTrackpadTouch,
+        Part.ButtonA => BridgeCore.ButtonA,
+        Part.ButtonB => BridgeCore.ButtonMenu,
+        Part.Pad => BridgeCore.ButtonPadTouch,
+        Part.System => BridgeCore.ButtonSystem,
+        Part.Trigger => BridgeCore.ButtonTrigger,
+        Part.Grip => BridgeCore.ButtonGrip,
         _ => 0u,
     };
 
