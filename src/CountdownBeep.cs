@@ -65,7 +65,7 @@ public class CountdownBeep
     }
 
     static float Interval(float left) =>
-        left > 3f ? 1f : left > 1f ? 0.5f : DoneSeconds;
+        left > 3f ? 1f : left > 1f ? 0.5f : 0.25f;
 
     static void Play(IntPtr wave)
     {

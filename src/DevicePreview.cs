@@ -167,7 +167,7 @@ public sealed class DevicePreview : MonoBehaviour
         light.intensity = .6f;
         light.shadows = LightShadows.Soft;
         light.shadowStrength = 1f;
-        light.shadowBias = OscCubeSize;
+        light.shadowBias = .05f;
         light.shadowNormalBias = .4f;
         light.shadowNearPlane = .2f;
         light.cullingMask = 1 << layer;
@@ -210,7 +210,7 @@ public sealed class DevicePreview : MonoBehaviour
             device.transform.localPosition = i > RightHand
                 ? TrackerVisualOffset : Vector3.zero;
             // Controllers get the same yaw turn as live controllers in GetOrCreate.
-            device.transform.localRotation = controllerTarget ? Quaternion.Euler(0f, StartYaw, 0f) : Quaternion.identity;
+            device.transform.localRotation = controllerTarget ? Quaternion.Euler(0f, 180f, 0f) : Quaternion.identity;
             device.transform.localScale = Vector3.one;
             foreach (var renderer in device.GetComponentsInChildren<Renderer>(true))
             {
@@ -444,7 +444,7 @@ public sealed class DevicePreview : MonoBehaviour
         {
             visual = Object.Instantiate(baseStationModel, pivot, false);
             visual.transform.localPosition = Vector3.zero;
-            visual.transform.localRotation = Quaternion.Euler(0f, StartYaw, 0f);
+            visual.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
             visual.transform.localScale = Vector3.one;
         }
         else if (pose.kind == DeviceKind.Controller)
@@ -453,7 +453,7 @@ public sealed class DevicePreview : MonoBehaviour
             visual = Object.Instantiate(pose.role == ETrackedControllerRole.LeftHand
                 ? indexLeftModel : indexRightModel, pivot, false);
             visual.transform.localPosition = Vector3.zero;
-            visual.transform.localRotation = Quaternion.Euler(0f, StartYaw, 0f);
+            visual.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
             visual.transform.localScale = Vector3.one;
         }
         else
@@ -613,7 +613,7 @@ public sealed class DevicePreview : MonoBehaviour
         const int steps = 48;
         for (var i = 0; i <= steps; i++)
         {
-            var angle = Mathf.Lerp(StartYaw, end, i / (float)steps) * Mathf.Deg2Rad;
+            var angle = Mathf.Lerp(180f, end, i / (float)steps) * Mathf.Deg2Rad;
             var point = P(arcCenter + arcRadius * Mathf.Cos(angle),
                 arcCenter + arcRadius * Mathf.Sin(angle));
             if (i == 0)
