@@ -196,7 +196,7 @@ public sealed class BridgeCore
             var device = userRight ? UserRight : UserLeft;
             // A later call before the next Step overwrites the pending duration. A duration of
             // zero or less is stored but never starts a press.
-            for (var bit = 1; bit < ButtonBitCount; bit++) if (((int)buttons & 1 << bit) != 0) pressPending[device, bit] = seconds;
+            for (var bit = 1; bit < ButtonBitCount; bit++) if ((buttons & 1u << bit) != 0) pressPending[device, bit] = seconds;
         }
     }
 
@@ -208,7 +208,7 @@ public sealed class BridgeCore
             var now = BridgeClock.Now;
             for (var bit = 1; bit < ButtonBitCount; bit++)
             {
-                if (((int)buttons & 1 << bit) == 0) continue;
+                if ((buttons & 1u << bit) == 0) continue;
                 // Pending presses count too, so the panel shows the press between this call and
                 // the Step that starts it.
                 if (pressPending[device, bit] > 0 || pressUntil[device, bit] > now) return true;

@@ -195,7 +195,7 @@ public sealed class DevicePreview : MonoBehaviour
         // higher slot is a tracker.
         for (var i = 0; i < ghosts.Length; i++)
         {
-            var pivot = new GameObject("Mono" + i.ToString()).transform;
+            var pivot = new GameObject("Mono" + i).transform;
             pivot.SetParent(root, false);
             var controllerTarget = i == LeftHand || i == RightHand;
             var model = i switch

@@ -114,9 +114,8 @@ public sealed class DriverPage
 
         modeButton.clicked += ToggleModePopup;
         var chevron = root.Q<VisualElement>("bridgeDriverModeChevron");
-        // Delegate.Combine keeps any drawing already attached to the chevron and adds ours after
-        // it.
-        chevron.generateVisualContent = (Action<MeshGenerationContext>)Delegate.Combine(chevron.generateVisualContent, (Action<MeshGenerationContext>)DrawChevron);
+        // += keeps any drawing already attached to the chevron and adds ours after it.
+        chevron.generateVisualContent += DrawChevron;
         // TrickleDown lets the root see the press before any child can stop it.
         root.RegisterCallback<PointerDownEvent>(OnRootPointerDown, TrickleDown.TrickleDown);
 

@@ -97,9 +97,9 @@ public static class JsonTree
             return list;
         }
         if (c == '"') return ParseString(s, ref i);
-        if (Take(s, ref i, "true")) return (object)true;
-        if (Take(s, ref i, "false")) return (object)false;
-        if (Take(s, ref i, "null")) return (object)null;
+        if (Take(s, ref i, "true")) return true;
+        if (Take(s, ref i, "false")) return false;
+        if (Take(s, ref i, "null")) return null;
 
         // Whatever isn't a string, literal, object or array is read as a number made of digits,
         // signs, points and exponent letters.
@@ -110,8 +110,8 @@ public static class JsonTree
         long whole;
         // Integers that fit a long stay long, e.g. 40439. Values like 1.5, 1e3 or a number past
         // long's range become double.
-        if (long.TryParse(num, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out whole)) return (object)whole;
-        return (object)double.Parse(num, NumberStyles.Float, CultureInfo.InvariantCulture);
+        if (long.TryParse(num, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out whole)) return whole;
+        return double.Parse(num, NumberStyles.Float, CultureInfo.InvariantCulture);
     }
 
     private static void Expect(string s, ref int i, char c)
