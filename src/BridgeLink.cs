@@ -14,7 +14,7 @@ public sealed class BridgeLink : IDisposable
 
     // On Windows a UDP socket with no listener reports ICMP port-unreachable back to the next receive,
     // which then fails. The first send after the DLL starts (or restarts) is exactly that window, so
-    // without this the keep-alive would die with the first exception. -1744830452 because SIO_UDP_CONNRESET.
+    // without this the keep-alive would die with the first exception. -1744830452 is SIO_UDP_CONNRESET.
     const int SioUdpConnReset = -1744830452;
 
     readonly BridgeCore core;
